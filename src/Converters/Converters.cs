@@ -205,9 +205,9 @@ namespace pellenix.publisher.plugins
             String OutputPath = String.Empty;
 
             if (string.IsNullOrEmpty(customPath))
-                OutputPath = Path.GetDirectoryName(job.Destination) + "\\" + outputFile;
+                OutputPath = Path.Combine(Path.GetDirectoryName(job.Destination), outputFile);
             else
-                OutputPath = customPath + "\\" + outputFile;
+                OutputPath = Path.Combine(customPath, outputFile);
 
             // Delete output file first
             string fileName = string.Empty;

@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using pellenix.publisher.system;
@@ -9,10 +12,25 @@ namespace pellenix.publisher.plugins.Tests
     {
         static readonly XNamespace Pc = "http://www.pellenix.com/namespaces/pubcore";
 
+        readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+        readonly Converters plugin = new Converters();
+        readonly PublishingResult result = new PublishingResult();
+
+        public ConvertersTests()
+        {
+            File.WriteAllText(Path.Combine(dir, "model.igs"), "IGES");
+        }
+
+        // The job as the example builds it, for the source model.igs and the destination model.pdf in dir.
+        PublishingJob Job(params string[] settings)
+        {
+            return Program.CreateJob(plugin, Path.Combine(dir, "model.igs"), Path.Combine(dir, "model.pdf"), settings);
+        }
+
         [Fact]
         public void OptionsXmlListsTheOptionsInTheOrderTheConversionReadsThem()
         {
-            var options = ((IActionOptions)new Converters()).OptionsXML.Elements(Pc + "option").ToList();
+            var options = ((IActionOptions)plugin).OptionsXML.Elements(Pc + "option").ToList();
 
             Assert.Equal(new[]
             {
@@ -27,6 +45,90 @@ namespace pellenix.publisher.plugins.Tests
             Assert.Equal(new[] { "General", "PDF", "STEP", "PRC" }, options.Select(o => o.Attribute("group").Value).Distinct());
             Assert.Equal(new[] { "ConvertToPDF -pdf", "ConvertToSTEP -step", "ConvertToPRC -prc" },
                 options.Where(o => o.Attribute("key").Value != "").Select(o => o.Attribute("name").Value + " " + o.Attribute("key").Value));
+        }
+
+        [Fact]
+        public void PdfIsWrittenBesideTheDestinationWithTheHeaderAsOneArgument()
+        {
+            Assert.True(Program.Publish(plugin, Job("ConvertToPDF=true", "HeaderText=Front page", "FooterText=Last page"), result));
+
+            string pdf = Path.Combine(dir, "model.pdf");
+            var success = Assert.Single(result.Events.Elements());
+            Assert.Equal("Success", success.Attribute("type").Value);
+            Assert.Equal(pdf, success.Element(Pc + "output").Value);
+            Assert.Contains("Front page", File.ReadAllLines(pdf));
+        }
+
+        [Fact]
+        public void PrcIsWrittenInTheCustomPath()
+        {
+            string custom = Directory.CreateDirectory(Path.Combine(dir, "custom")).FullName;
+
+            Assert.True(Program.Publish(plugin, Job("ConvertToPRC=true", "CustomPath=" + custom), result));
+
+            Assert.True(File.Exists(Path.Combine(custom, "model.prc")));
+        }
+
+        [Fact]
+        public void StepIsRefusedWithoutALicence()
+        {
+            Assert.True(Program.Publish(plugin, Job("ConvertToSTEP=true"), result));
+
+            var warning = Assert.Single(result.Events.Elements());
+            Assert.Equal("Warning", warning.Attribute("type").Value);
+            Assert.StartsWith("License check failed.", warning.Element(Pc + "desc").Value);
+            Assert.False(File.Exists(Path.Combine(dir, "model.stp")));
+        }
+
+        [Fact]
+        public void NoFormatAskedForConvertsNothing()
+        {
+            Assert.True(Program.Publish(plugin, Job(), result));
+
+            Assert.Empty(result.Events.Elements());
+        }
+
+        [Fact]
+        public void PrePublishingTakesTheOptionsUnderThisClass()
+        {
+            var job = Job("ConvertToPDF=true");
+            var other = new XElement(job.CurrentAction.Options);
+            other.Elements(Pc + "option").Single(o => o.Attribute("name").Value == "ConvertToPDF").Value = "false";
+            other.Elements(Pc + "option").Single(o => o.Attribute("name").Value == "ConvertToPRC").Value = "true";
+            job.XML.Root.Element(Pc + "actions").AddFirst(new XElement(Pc + "extern",
+                new XElement(Pc + "assembly", new XAttribute("class", "pellenix.publisher.plugins.Other")), other));
+            job.CurrentAction.Options = other;
+
+            Assert.True(Program.Publish(plugin, job, result));
+
+            Assert.True(File.Exists(Path.Combine(dir, "model.pdf")));
+            Assert.False(File.Exists(Path.Combine(dir, "model.prc")));
+        }
+
+        [Fact]
+        public void MissingSourceReportsTheConvertersMessage()
+        {
+            var job = Job("ConvertToPDF=true");
+            job.Source = Path.Combine(dir, "missing.igs");
+
+            Assert.False(Program.Publish(plugin, job, result));
+
+            var warning = Assert.Single(result.Events.Elements());
+            Assert.Equal("Warning", warning.Attribute("type").Value);
+            Assert.EndsWith("has not been generated", warning.Element(Pc + "warning").Value);
+            Assert.Contains("missing.igs", warning.Element(Pc + "error").Value);
+        }
+
+        [Fact]
+        public void ConverterThatOutlastsTheTimeoutIsStopped()
+        {
+            var job = Job("ConvertToPDF=true", "Timeout=1");
+            job.Source = Path.Combine(dir, "blocking.igs");
+            Process.Start("mkfifo", job.Source).WaitForExit();
+
+            Assert.False(Program.Publish(plugin, job, result));
+
+            Assert.Equal("Timeout 1 has expired", Assert.Single(result.Events.Elements()).Element(Pc + "error").Value);
         }
     }
 }
