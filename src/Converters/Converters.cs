@@ -352,6 +352,7 @@ namespace pellenix.publisher.plugins
 
         private static void LogMessageToFile(string msg)
         {
+            File.AppendAllText(Path.Combine(Path.GetTempPath(), "Converters.log"), msg + Environment.NewLine);
         }
 
         private static void CheckStringForSpaces(ref string str)

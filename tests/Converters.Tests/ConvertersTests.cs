@@ -117,6 +117,7 @@ namespace pellenix.publisher.plugins.Tests
             Assert.Equal("Warning", warning.Attribute("type").Value);
             Assert.EndsWith("has not been generated", warning.Element(Pc + "warning").Value);
             Assert.Contains("missing.igs", warning.Element(Pc + "error").Value);
+            Assert.Contains(warning.Element(Pc + "error").Value, File.ReadAllText(Path.Combine(Path.GetTempPath(), "Converters.log")));
         }
 
         [Fact]
