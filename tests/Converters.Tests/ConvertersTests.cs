@@ -92,9 +92,7 @@ namespace pellenix.publisher.plugins.Tests
         public void PrePublishingTakesTheOptionsUnderThisClass()
         {
             var job = Job("ConvertToPDF=true");
-            var other = new XElement(job.CurrentAction.Options);
-            other.Elements(Pc + "option").Single(o => o.Attribute("name").Value == "ConvertToPDF").Value = "false";
-            other.Elements(Pc + "option").Single(o => o.Attribute("name").Value == "ConvertToPRC").Value = "true";
+            var other = Program.CreateJob(new Converters(), job.Source, job.Destination, new[] { "ConvertToPRC=true" }).CurrentAction.Options;
             job.XML.Root.Element(Pc + "actions").AddFirst(new XElement(Pc + "extern",
                 new XElement(Pc + "assembly", new XAttribute("class", "pellenix.publisher.plugins.Other")), other));
             job.CurrentAction.Options = other;
