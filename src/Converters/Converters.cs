@@ -115,40 +115,52 @@ namespace pellenix.publisher.plugins
             }
 
             int timeout = 30;
-            int.TryParse(m_parameters[0], out timeout);
+            if (!int.TryParse(m_parameters[0], out timeout))
+                timeout = 30;
             string customPath = m_parameters[1];
             bool readSolids = true;
-            bool.TryParse(m_parameters[2], out readSolids);
+            if (!bool.TryParse(m_parameters[2], out readSolids))
+                readSolids = true;
             bool readSurfaces = true;
-            bool.TryParse(m_parameters[3], out readSurfaces);
+            if (!bool.TryParse(m_parameters[3], out readSurfaces))
+                readSurfaces = true;
             bool readWireFrame = true;
-            bool.TryParse(m_parameters[4], out readWireFrame);
+            if (!bool.TryParse(m_parameters[4], out readWireFrame))
+                readWireFrame = true;
             bool readPMI = true;
-            bool.TryParse(m_parameters[5], out readPMI);
+            if (!bool.TryParse(m_parameters[5], out readPMI))
+                readPMI = true;
             bool readAttributes = true;
-            bool.TryParse(m_parameters[6], out readAttributes);
+            if (!bool.TryParse(m_parameters[6], out readAttributes))
+                readAttributes = true;
             bool readHiddenObjects = false;
             bool.TryParse(m_parameters[7], out readHiddenObjects);
             bool readConstructionAndReferences = false;
             bool.TryParse(m_parameters[8], out readConstructionAndReferences);
             bool readActiveFilter = true;
-            bool.TryParse(m_parameters[9], out readActiveFilter);
+            if (!bool.TryParse(m_parameters[9], out readActiveFilter))
+                readActiveFilter = true;
             bool readDrawings = false;
             bool.TryParse(m_parameters[10], out readDrawings);
             A3DEReadGeomTessMode readGeomTessMode = A3DEReadGeomTessMode.GeometryAndTessellation;
-            Enum.TryParse<A3DEReadGeomTessMode>(m_parameters[11].Replace(" ", ""), true, out readGeomTessMode);
+            if (!Enum.TryParse<A3DEReadGeomTessMode>(m_parameters[11].Replace(" ", ""), true, out readGeomTessMode))
+                readGeomTessMode = A3DEReadGeomTessMode.GeometryAndTessellation;
             A3DEUnits defaultUnit = A3DEUnits.Unknown;
-            Enum.TryParse<A3DEUnits>(m_parameters[12].Replace(" ", ""), true, out defaultUnit);
+            if (!Enum.TryParse<A3DEUnits>(m_parameters[12].Replace(" ", ""), true, out defaultUnit))
+                defaultUnit = A3DEUnits.Unknown;
             A3DETessellationLevelOfDetail tessellationLevelOfDetail = A3DETessellationLevelOfDetail.Medium;
-            Enum.TryParse<A3DETessellationLevelOfDetail>(m_parameters[13].Replace(" ", ""), true, out tessellationLevelOfDetail);
+            if (!Enum.TryParse<A3DETessellationLevelOfDetail>(m_parameters[13].Replace(" ", ""), true, out tessellationLevelOfDetail))
+                tessellationLevelOfDetail = A3DETessellationLevelOfDetail.Medium;
             bool convertToPDF = false;
             bool.TryParse(m_parameters[14], out convertToPDF);
             string headerText = m_parameters[15];
             string footerText = m_parameters[16];
             bool openModelTree = true;
-            bool.TryParse(m_parameters[17], out openModelTree);
+            if (!bool.TryParse(m_parameters[17], out openModelTree))
+                openModelTree = true;
             bool showToolbar = true;
-            bool.TryParse(m_parameters[18], out showToolbar);
+            if (!bool.TryParse(m_parameters[18], out showToolbar))
+                showToolbar = true;
             bool convertToSTEP = false;
             bool.TryParse(m_parameters[19], out convertToSTEP);
             A3DEStepFormat stepFormat = A3DEStepFormat.AP203;
@@ -162,11 +174,13 @@ namespace pellenix.publisher.plugins
             bool convertToPRC = false;
             bool.TryParse(m_parameters[24], out convertToPRC);
             bool compressBrep = true;
-            bool.TryParse(m_parameters[25], out compressBrep);
+            if (!bool.TryParse(m_parameters[25], out compressBrep))
+                compressBrep = true;
             A3DECompressBrepType compressBrepType = A3DECompressBrepType.Low;
             Enum.TryParse<A3DECompressBrepType>(m_parameters[26].Replace(" ", ""), true, out compressBrepType);
             bool compressTessellation = true;
-            bool.TryParse(m_parameters[27], out compressTessellation);
+            if (!bool.TryParse(m_parameters[27], out compressTessellation))
+                compressTessellation = true;
 
             // Check license
             if (convertToSTEP)
@@ -209,16 +223,16 @@ namespace pellenix.publisher.plugins
             else
                 OutputPath = Path.Combine(customPath, outputFile);
 
-            // Delete output file first
-            string fileName = string.Empty;
+            // Delete output files first
+            List<string> fileNames = new List<string>();
             if (convertToPDF)
-                fileName = string.Format("{0}.pdf", OutputPath);
+                fileNames.Add(string.Format("{0}.pdf", OutputPath));
             if (convertToSTEP)
-                fileName = string.Format("{0}.stp", OutputPath);
+                fileNames.Add(string.Format("{0}.stp", OutputPath));
             if (convertToPRC)
-                fileName = string.Format("{0}.prc", OutputPath);
+                fileNames.Add(string.Format("{0}.prc", OutputPath));
             //File exists already from a prior conversion
-            if (!string.IsNullOrWhiteSpace(fileName) && File.Exists(fileName))
+            foreach (string fileName in fileNames.Where(File.Exists))
             {
                 try
                 {
@@ -297,6 +311,8 @@ namespace pellenix.publisher.plugins
             try
             {
                 Process process = Process.Start(startInfo);
+                process.BeginOutputReadLine();
+                var osErrReading = process.StandardError.ReadToEndAsync();
 
                 // wait until conversion exe ends but no  more than timeout
                 int iTimeout = 1000 * timeout;            // convert seconds to milliseconds
@@ -314,17 +330,16 @@ namespace pellenix.publisher.plugins
                 {
                     errors.Add(new XElement(m_pc + "desc", string.Format("Conversion {0} is complete", job.Source)));
 
-                    if (File.Exists(fileName))
+                    converted = fileNames.All(File.Exists);
+                    foreach (string fileName in fileNames)
                     {
-                        errors.Add(new XElement(m_pc + "output", fileName));
-                        converted = true;
-                    }
-                    else
-                    {
-                        errors.Add(new XElement(m_pc + "warning", string.Format("Converted file {0} has not been generated", fileName)));
+                        if (File.Exists(fileName))
+                            errors.Add(new XElement(m_pc + "output", fileName));
+                        else
+                            errors.Add(new XElement(m_pc + "warning", string.Format("Converted file {0} has not been generated", fileName)));
                     }
 
-                    string osErr = process.StandardError.ReadToEnd();
+                    string osErr = osErrReading.Result;
 
                     if (!string.IsNullOrEmpty(osErr))
                     {

@@ -60,13 +60,30 @@ namespace pellenix.publisher.plugins.Tests
         }
 
         [Fact]
-        public void PrcIsWrittenInTheCustomPath()
+        public void EmptyValuesKeepTheDefaults()
+        {
+            Assert.True(Program.Publish(plugin, Job("ConvertToPDF=true", "Timeout=", "ReadSolids=", "TessellationLevelOfDetail="), result));
+
+            string[] args = File.ReadAllLines(Path.Combine(dir, "model.pdf"));
+            Assert.Equal("True", args[3]);
+            Assert.Equal("2", args[14]);
+        }
+
+        [Fact]
+        public void ConverterWritingMoreThanAPipeHoldsFinishes()
+        {
+            Assert.True(Program.Publish(plugin, Job("ConvertToPDF=true", "Timeout=5", "HeaderText=" + new string('h', 70000)), result));
+        }
+
+        [Fact]
+        public void PrcAndPdfAreWrittenInTheCustomPathAndBothReported()
         {
             string custom = Directory.CreateDirectory(Path.Combine(dir, "custom")).FullName;
 
-            Assert.True(Program.Publish(plugin, Job("ConvertToPRC=true", "CustomPath=" + custom), result));
+            Assert.True(Program.Publish(plugin, Job("ConvertToPRC=true", "ConvertToPDF=true", "CustomPath=" + custom), result));
 
-            Assert.True(File.Exists(Path.Combine(custom, "model.prc")));
+            Assert.Equal(new[] { Path.Combine(custom, "model.pdf"), Path.Combine(custom, "model.prc") },
+                Assert.Single(result.Events.Elements()).Elements(Pc + "output").Select(o => o.Value));
         }
 
         [Fact]
