@@ -330,13 +330,16 @@ namespace pellenix.publisher.plugins
                 {
                     errors.Add(new XElement(m_pc + "desc", string.Format("Conversion {0} is complete", job.Source)));
 
-                    converted = fileNames.All(File.Exists);
+                    converted = true;
                     foreach (string fileName in fileNames)
                     {
                         if (File.Exists(fileName))
                             errors.Add(new XElement(m_pc + "output", fileName));
                         else
+                        {
                             errors.Add(new XElement(m_pc + "warning", string.Format("Converted file {0} has not been generated", fileName)));
+                            converted = false;
+                        }
                     }
 
                     string osErr = osErrReading.Result;
