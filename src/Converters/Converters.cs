@@ -305,7 +305,7 @@ namespace pellenix.publisher.plugins
 
             bool converted = false;
             // get errors and warnings
-            List<XElement> errors = new List<XElement>(); ;
+            List<XElement> errors = new List<XElement>();
 
             //Try to start conversion process
             try
