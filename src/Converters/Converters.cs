@@ -477,10 +477,10 @@ namespace pellenix.publisher.plugins
                 xelOption.Add(new XAttribute("group", group));
             m_options.Add(xelOption);
 
-            if (!string.IsNullOrEmpty(key) && !String.IsNullOrWhiteSpace(key))
+            if (!string.IsNullOrWhiteSpace(key))
                 m_parameters.Add(key);
 
-            if (!string.IsNullOrEmpty(defaultValue) && !String.IsNullOrWhiteSpace(defaultValue))
+            if (!string.IsNullOrWhiteSpace(defaultValue))
                 m_parameters.Add(defaultValue);
 
             string param = string.Format("{0} {1}", key, defaultValue).Trim();
